@@ -1,0 +1,11 @@
+namespace Security.WinTrust
+{
+    internal enum WinTrustDataChoice : uint
+    {
+        File = 1,
+        Catalog,
+        Blob,
+        Signer,
+        Certificate
+    };
+}

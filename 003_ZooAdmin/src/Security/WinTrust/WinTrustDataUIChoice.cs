@@ -1,0 +1,10 @@
+namespace Security.WinTrust
+{
+    internal enum WinTrustDataUIChoice : uint
+    {
+        All = 1,
+        None,
+        NoBad,
+        NoGood
+    };
+}

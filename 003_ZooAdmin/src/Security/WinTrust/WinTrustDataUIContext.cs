@@ -1,0 +1,8 @@
+namespace Security.WinTrust
+{
+    internal enum WinTrustDataUIContext : uint
+    {
+        Execute = 0,
+        Install
+    };
+}

@@ -1,0 +1,69 @@
+using System;
+using ZooCommon;
+using System.ServiceProcess;
+
+
+namespace ZooAdmin
+{
+  class ServiceHelpers
+  {
+    public static bool CoreDebug { get; set; }
+
+    public static bool IsServiceRunning()
+    {
+      try
+      {
+        // In CoreDebug mode the service is always reported as running, without querying Windows.
+        if (CoreDebug)
+          return true;
+        var sc = new ServiceController(ZooServiceSettings.ServiceName);
+        if (sc.Status == ServiceControllerStatus.Running)
+          return true;
+      }
+      catch { }
+      return false;
+    }
+
+    public static bool StartService(ref string errorMessage)
+    {
+      try
+      {
+        var sc = new ServiceController(ZooServiceSettings.ServiceName);
+        // Returns false without error text when the service is already running.
+        if (sc.Status != ServiceControllerStatus.Running )
+        {
+          sc.Start();
+          // WaitForStatus has no timeout, so this blocks until the service reaches Running.
+          sc.WaitForStatus(ServiceControllerStatus.Running);
+          return true;
+        }
+      }
+      catch (Exception ex)
+      {
+        errorMessage = ex.Message;
+      }
+      return false;
+    }
+
+    public static bool StopService(ref string errorMessage)
+    {
+      try
+      {
+        var sc = new ServiceController(ZooServiceSettings.ServiceName);
+        // Does nothing and returns false unless the service is Running; waits without a timeout
+        // for Stopped.
+        if (sc.Status == ServiceControllerStatus.Running)
+        {
+          sc.Stop();
+          sc.WaitForStatus(ServiceControllerStatus.Stopped);
+          return true;
+        }
+      }
+      catch (Exception ex)
+      {
+        errorMessage = ex.Message;
+      }
+      return false;
+    }
+  }
+}
