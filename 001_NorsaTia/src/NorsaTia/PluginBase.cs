@@ -5,11 +5,9 @@ namespace NorsaTia
   using System.Reflection;
   using System.Security;
   using Rhino.PlugIns;
-  using Rhino.Runtime;
   using McNeel.License;
   using ValidationClient;
   using ValidationClient.UI.Models;
-  using ValidationClient.Utilities;
   using ZooPlugin;
 
   public enum ValidationReturnCodes : int

@@ -68,4 +68,16 @@ namespace ZooCommon
         [OperationContract]
         bool IsCheckOutEnabled(ZooLicenseUser user);
     }
+
+    public enum ZooServiceFault
+    {
+        UnknownError,
+        UnauthorizedClient,
+        LicenseTableError,
+        NoLicenseAvailable,
+        LicenseCheckOutNotEnabled,
+        LicenseCheckOutFailure,
+        LicenseCheckInNotEnabled,
+        LicenseCheckInFailure
+    }
 }

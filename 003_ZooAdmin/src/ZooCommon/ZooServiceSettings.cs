@@ -211,6 +211,10 @@ namespace ZooCommon {
             get { return string.Format("{0} Admin {1}", m_app_name, m_app_version); }
         }
 
+        public static string WebLocation {
+            get { return m_web_location; }
+        }
+
         public static int RecoverInterval {
             // Stored in minutes and returned in milliseconds. Example: 1 gives 60000. Int overflow
             // starts above 35791 minutes.
@@ -238,6 +242,8 @@ namespace ZooCommon {
         static string m_usage_extension = "csv";
 
         static string m_config_file = "config.xml";
+
+        static string m_web_location = "http://www.product.example/zoo";
 
         static string m_host_name = string.Empty;
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZooCommon;
 using ZooPlugin;
+using LicenseBuildType = ZooCommon.LicenseBuildType;
 using System.Security.Cryptography;
 using Mindscape.Raygun4Net;
 
@@ -16,12 +17,12 @@ namespace ZooService
 
         public static bool IsAvailable(this ZooCommon.ZooLicense license)
         {
-            return license.Status.StateType == LicenseStateType.StateAvailable;
+            return license.Status.StateType == LicenseStateType.Available;
         }
 
         public static bool IsLoanedOut(this ZooCommon.ZooLicense license)
         {
-            return LicenseStateType.StateLoanedOut == license.Status.StateType;
+            return LicenseStateType.LoanedOut == license.Status.StateType;
         }
 
         public static bool IsLoanedOutTo(this ZooCommon.ZooLicense license, ZooCommon.ZooLicenseUser user)
@@ -31,7 +32,7 @@ namespace ZooService
 
         public static bool IsCheckedOut(this ZooCommon.ZooLicense license)
         {
-            return LicenseStateType.StateCheckedOut == license.Status.StateType;
+            return LicenseStateType.CheckedOut == license.Status.StateType;
         }
 
         public static bool IsCheckedOutTo(this ZooCommon.ZooLicense license, ZooCommon.ZooLicenseUser user)
@@ -64,13 +65,13 @@ namespace ZooService
             if (license.Header.ProductId.Equals(productId))
             {
                 // check product build type (allow the product to request any build type by specifying a build type of zero)
-                if ((LicenseBuildType.Undefined == productBuildType) || license.Header.BuildType.Equals(productBuildType))
+                if ((LicenseBuildType.Unspecified == productBuildType) || license.Header.BuildType.Equals(productBuildType))
                 {
                     if (license.IsAvailable())
                     {
                         // Sessions are keyed by process id; a count of 0 means the session has
                         // just reported in and its recovery attempts reset.
-                        license.Status.StateType = LicenseStateType.StateLoanedOut;
+                        license.Status.StateType = LicenseStateType.LoanedOut;
                         license.Status.User = user;
                         license.Status.Sessions[user.ProcessId] = 0;
                         license.Status.DateAssigned = DateTime.UtcNow;
@@ -169,7 +170,7 @@ namespace ZooService
 
             if (license.Header.Equals(header, user.IsServer()) && license.IsUsedBy(user))
             {
-                license.Status.StateType = LicenseStateType.StateCheckedOut;
+                license.Status.StateType = LicenseStateType.CheckedOut;
                 license.Status.Sessions.Clear();
                 license.Status.DateUpdated = DateTime.UtcNow;
                 if (recovery_date.HasValue)
@@ -198,7 +199,7 @@ namespace ZooService
             // this process as its single session, not available.
             if (license.Header.Equals(header, user.IsServer()) && license.IsCheckedOutTo(user))
             {
-                license.Status.StateType = LicenseStateType.StateLoanedOut;
+                license.Status.StateType = LicenseStateType.LoanedOut;
                 license.Status.Sessions[user.ProcessId] = 0;
                 license.Status.DateUpdated = DateTime.UtcNow;
                 license.Status.DateToExpireCheckOut = null;
@@ -248,7 +249,7 @@ namespace ZooService
                     if (license.IsAvailable())
                     {
                         license.Status.User = user;
-                        license.Status.StateType = LicenseStateType.StateLoanedOut;
+                        license.Status.StateType = LicenseStateType.LoanedOut;
                     }
                     license.Status.Sessions[user.ProcessId] = 0;
                     license.Status.DateUpdated = DateTime.UtcNow;
@@ -389,7 +390,7 @@ namespace ZooService
         /// Copies one license of a multi-seat source into a new server-owned instance;
         /// licenseInstance must be below LicenseCount, so valid values are 0 to LicenseCount - 1.
         /// </summary>
-        public static ZooCommon.ZooLicense CreateNewInstance(ZooCommon.ZooLicense source, int licenseInstance)
+        public static ZooCommon.ZooLicense CreateNewInstance(this ZooCommon.ZooLicense source, int licenseInstance)
         {
             if (source != null)
             {
@@ -398,7 +399,7 @@ namespace ZooService
 
                 var dest = new ZooCommon.ZooLicense();
                 dest.Owner = ZooServiceSettings.HostName;
-                dest.NodeType = LicenseNodeType.Server;
+                dest.NodeType = LicenseNodeType.Network;
 
                 dest.Header.PluginId = source.Header.PluginId;
                 dest.Header.LicenseId = source.Header.LicenseId;
@@ -433,13 +434,13 @@ namespace ZooService
             {
                 var source = new ZooCommon.ZooLicense();
                 source.Owner = ZooServiceSettings.HostName;
-                source.NodeType = LicenseNodeType.Server;
+                source.NodeType = LicenseNodeType.Network;
 
                 source.Header.PluginId = plugin.ZooPluginId();
                 source.Header.LicenseId = System.Guid.NewGuid();
                 source.Header.ProductId = plugin.RhinoPluginId();
                 source.Header.ProductTitle = plugin.ProductTitle();
-                source.Header.BuildType = pluginData.BuildType;
+                source.Header.BuildType = (LicenseBuildType)pluginData.BuildType;
                 source.Header.LicenseInstance = licenseInstance;
 
                 source.Data.ProductLicense = pluginData.ProductLicense;
@@ -476,7 +477,7 @@ namespace ZooService
         }
 
         /// <summary>
-        /// Returns the first matching license; an empty productId or an Undefined build type acts
+        /// Returns the first matching license; an empty productId or an Unspecified build type acts
         /// as a wildcard.
         /// </summary>
         public static ZooCommon.ZooLicense FindLicense(this ZooCommon.ZooLicenseCluster cluster, Guid productId, LicenseBuildType licenseBuildType)
@@ -492,7 +493,7 @@ namespace ZooService
                         continue;
                 }
 
-                if (LicenseBuildType.Undefined != licenseBuildType)
+                if (LicenseBuildType.Unspecified != licenseBuildType)
                 {
                     if (!license.Header.BuildType.Equals(licenseBuildType))
                         continue;

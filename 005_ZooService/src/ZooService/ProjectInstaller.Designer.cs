@@ -43,7 +43,7 @@ namespace ZooService
             // 
             this.serviceInstallerZoo.Description = "Provides network license management for Rhinoceros®";
             this.serviceInstallerZoo.DisplayName = "Zoo License Manager 5.0";
-            this.serviceInstallerZoo.ServiceName = "ZooService5";
+            this.serviceInstallerZoo.ServiceName = ZooCommon.ZooServiceSettings.ServiceName;
             this.serviceInstallerZoo.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
 
             // 

@@ -739,7 +739,7 @@ namespace ZooService
         ZooLicenseStatus status = null;
         foreach (ZooLicenseCluster cluster in license_clusters)
         {
-          ZooLicense lic = cluster.FindLicense(header, IsServer(user));
+          ZooLicense lic = cluster.FindLicense(header, user.IsServer());
 
           if (null != lic)
           {
@@ -833,7 +833,7 @@ namespace ZooService
         ZooLicenseStatus status = null;
         foreach (ZooLicenseCluster cluster in license_clusters)
         {
-          ZooLicense lic = cluster.FindLicense(header, IsServer(user));
+          ZooLicense lic = cluster.FindLicense(header, user.IsServer());
 
           if ((null != lic) && (lic.CheckIn(user, header)))
           {
@@ -900,7 +900,7 @@ namespace ZooService
         foreach (ZooLicenseCluster cluster in license_clusters)
         {
           // Success means exactly ProcessorCount licenses updated.
-          ZooLicense lic = cluster.FindLicense(header, IsServer(user));
+          ZooLicense lic = cluster.FindLicense(header, user.IsServer());
 
           if ((null != lic) && (lic.Update(user, header)))
           {
@@ -1232,8 +1232,8 @@ namespace ZooService
           {
             if (lic.Header.ProductId.Equals(product_id))
             {
-              // LicenseBuildType.None matches any build type.
-              if (productBuildType != LicenseBuildType.None)
+              // LicenseBuildType.Unspecified matches any build type.
+              if (productBuildType != LicenseBuildType.Unspecified)
               {
                 if (false == lic.Header.BuildType.Equals(productBuildType))
                 {
@@ -1350,7 +1350,7 @@ namespace ZooService
       {
         if (cluster.IsLoanedOutTo(user))
         {
-          ZooLicense lic = cluster.FindLicense(header, IsServer(user));
+          ZooLicense lic = cluster.FindLicense(header, user.IsServer());
           if (null != lic)
           {
             licenses.Add(cluster);
@@ -1381,7 +1381,7 @@ namespace ZooService
       {
         if (cluster.IsCheckedOutTo(user))
         {
-          ZooLicense lic = cluster.FindLicense(header, IsServer(user));
+          ZooLicense lic = cluster.FindLicense(header, user.IsServer());
           if (null != lic)
           {
             licenses.Add(cluster);

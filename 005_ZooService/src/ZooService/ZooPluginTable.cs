@@ -96,7 +96,7 @@ namespace ZooService
       bool rc = false;
       if(!string.IsNullOrEmpty(filename))
       {
-        switch (ValidateDigitalSignature.DigitalSignature.IsFileSignedByMcNeel(filename))
+        switch (ValidateDigitalSignature.DigitalSignature.IsFileSignedByTelteRa(filename))
         {
           case ValidateDigitalSignature.DigitalSignature.ValidateDigitalSignatureReturnCodes.Valid:
             rc = true;

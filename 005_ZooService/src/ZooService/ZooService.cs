@@ -11,7 +11,7 @@ using System.ServiceModel.Web;
 using System.Reflection;
 using System.IO;
 using Microsoft.Win32;
-using McNeelUpdateClient;
+using TelteRaUpdateClient;
 
 namespace ZooService
 {
@@ -49,7 +49,14 @@ namespace ZooService
       }
       eventLogZoo.Source = eventLogSource;
       eventLogZoo.Log = eventLogName;
-      eventLogZoo.MaximumKilobytes = 1024; // 1MB
+      try
+      {
+        eventLogZoo.MaximumKilobytes = 1024; // 1MB
+      }
+      catch (NotSupportedException)
+      {
+        // Mono's event log has no size limit to set.
+      }
 
       TheZooService = this;
     }
@@ -649,7 +656,7 @@ namespace ZooService
       this.eventLogZoo = new EventLog();
       ((ISupportInitialize)(this.eventLogZoo)).BeginInit();
       
-      this.ServiceName = "McNeelZoo5";
+      this.ServiceName = ZooCommon.ZooServiceSettings.ServiceName;
       
       ((ISupportInitialize)(this.eventLogZoo)).EndInit();
     }
