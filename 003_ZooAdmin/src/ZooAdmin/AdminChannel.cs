@@ -319,7 +319,7 @@ namespace ZooAdmin
       return false;
     }
 
-    public McNeelUpdateClient.ProductUpdateStatus GetUpdateStatus()
+    public TelteRaUpdateClient.ProductUpdateStatus GetUpdateStatus()
     {
       if(IsValid())
       {

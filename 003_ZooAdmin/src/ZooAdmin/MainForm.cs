@@ -8,7 +8,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using ZooAdmin.ViewModels;
 using ZooCommon;
-using Timer = Eto.Forms.Timer;
 
 namespace ZooAdmin
 {
@@ -199,49 +198,49 @@ namespace ZooAdmin
     private void CreateMenuBar()
     {
       var about_command = new ButtonMenuItem(m_about_command) { Text = "About Zoo..." };
-      about_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.AboutCommandImage, DualBindingMode.OneWay);
+      about_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.AboutCommandImage, DualBindingMode.OneWay);
 
       var add_command = new ButtonMenuItem(m_add_command) { Text = "Add..." };
-      add_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.AddCommandImage, DualBindingMode.OneWay);
+      add_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.AddCommandImage, DualBindingMode.OneWay);
 
       var delete_command = new ButtonMenuItem(m_delete_command) { Text = "Delete" };
-      delete_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.DeleteCommandImage, DualBindingMode.OneWay);
+      delete_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.DeleteCommandImage, DualBindingMode.OneWay);
 
       var events_command = new ButtonMenuItem(m_events_command) { Text = "Event Viewer..." };
-      events_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.EventsCommandImage, DualBindingMode.OneWay);
+      events_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.EventsCommandImage, DualBindingMode.OneWay);
 
       var export_command = new ButtonMenuItem(m_export_command) { Text = "Export..." };
-      export_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.ExportCommandImage, DualBindingMode.OneWay);
+      export_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.ExportCommandImage, DualBindingMode.OneWay);
 
       var help_command = new ButtonMenuItem(m_help_command) { Text = "Contents", Shortcut = Keys.F1 };
-      help_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.HelpCommandImage, DualBindingMode.OneWay);
+      help_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.HelpCommandImage, DualBindingMode.OneWay);
 
       var home_command = new ButtonMenuItem(m_home_command) { Text = "Zoo Web Site" };
-      home_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.HomeCommandImage, DualBindingMode.OneWay);
+      home_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.HomeCommandImage, DualBindingMode.OneWay);
 
       var options_command = new ButtonMenuItem(m_options_command) { Text = "Options..." };
-      options_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.OptionsCommandImage, DualBindingMode.OneWay);
+      options_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.OptionsCommandImage, DualBindingMode.OneWay);
 
       var properties_command = new ButtonMenuItem(m_properties_command) { Text = "Properties..." };
-      properties_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.PropertiesCommandImage, DualBindingMode.OneWay);
+      properties_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.PropertiesCommandImage, DualBindingMode.OneWay);
 
       var repair_command = new ButtonMenuItem(m_recover_command) { Text = "Recover" };
-      repair_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.RecoverCommandImage, DualBindingMode.OneWay);
+      repair_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.RecoverCommandImage, DualBindingMode.OneWay);
 
       var refresh_command = new ButtonMenuItem(m_refresh_command) { Text = "Refresh", Shortcut = Keys.F5 };
-      refresh_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.RefreshCommandImage, DualBindingMode.OneWay);
+      refresh_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.RefreshCommandImage, DualBindingMode.OneWay);
 
       var start_command = new ButtonMenuItem(m_start_command) { Text = "Start" };
-      start_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.StartCommandImage, DualBindingMode.OneWay);
+      start_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.StartCommandImage, DualBindingMode.OneWay);
 
       var stop_command = new ButtonMenuItem(m_stop_command) { Text = "Stop" };
-      stop_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.StopCommandImage, DualBindingMode.OneWay);
+      stop_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.StopCommandImage, DualBindingMode.OneWay);
 
       var usage_command = new ButtonMenuItem(m_usage_command) { Text = "Usage Tracking..." };
-      usage_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.UsageCommandImage, DualBindingMode.OneWay);
+      usage_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.UsageCommandImage, DualBindingMode.OneWay);
 
       var quit_command = new ButtonMenuItem(m_quit_command) { Text = Application.Instance.Platform.IsMac ? "Quit..." : "Exit..." };
-      quit_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.QuitCommandImage, DualBindingMode.OneWay);
+      quit_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.QuitCommandImage, DualBindingMode.OneWay);
 
       var file_menu = new ButtonMenuItem { Text = "&File" };
       file_menu.Items.Add(export_command);
@@ -285,28 +284,28 @@ namespace ZooAdmin
     private void CreateToolBar()
     {
       var add_command = new ButtonToolItem(m_add_command) { ToolTip = "Add License" };
-      add_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.AddCommandImage, DualBindingMode.OneWay);
+      add_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.AddCommandImage, DualBindingMode.OneWay);
 
       var delete_command = new ButtonToolItem(m_delete_command) { ToolTip = "Delete License" };
-      delete_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.DeleteCommandImage, DualBindingMode.OneWay);
+      delete_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.DeleteCommandImage, DualBindingMode.OneWay);
 
       var properties_command = new ButtonToolItem(m_properties_command) { ToolTip = "License Properties" };
-      properties_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.PropertiesCommandImage, DualBindingMode.OneWay);
+      properties_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.PropertiesCommandImage, DualBindingMode.OneWay);
 
       var refresh_command = new ButtonToolItem(m_refresh_command) { ToolTip = "Refresh" };
-      refresh_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.RefreshCommandImage, DualBindingMode.OneWay);
+      refresh_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.RefreshCommandImage, DualBindingMode.OneWay);
 
       var options_command = new ButtonToolItem(m_options_command) { ToolTip = "Options" };
-      options_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.OptionsCommandImage, DualBindingMode.OneWay);
+      options_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.OptionsCommandImage, DualBindingMode.OneWay);
 
       var start_command = new ButtonToolItem(m_start_command) { ToolTip = "Start Service" };
-      start_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.StartCommandImage, DualBindingMode.OneWay);
+      start_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.StartCommandImage, DualBindingMode.OneWay);
 
       var stop_command = new ButtonToolItem(m_stop_command) { ToolTip = "Stop Service" };
-      stop_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.StopCommandImage, DualBindingMode.OneWay);
+      stop_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.StopCommandImage, DualBindingMode.OneWay);
 
       var update_command = new ButtonToolItem(m_update_command) { Text = "Update Available" };
-      update_command.BindDataContext<Image>(c => c.Image, (MainFormViewModel m) => m.UpdateCommandImage, DualBindingMode.OneWay);
+      update_command.BindDataContext(c => c.Image, (MainFormViewModel m) => m.UpdateCommandImage, DualBindingMode.OneWay);
 
       var tool_bar = new ToolBar();
       tool_bar.Items.Add(add_command);

@@ -8,7 +8,7 @@ using System.ServiceModel;
 
 using Eto.Drawing;
 using Eto.Forms;
-using McNeelUpdateClient;
+using TelteRaUpdateClient;
 using ZooCommon;
 
 namespace ZooAdmin.ViewModels
@@ -147,7 +147,7 @@ namespace ZooAdmin.ViewModels
         {
           ZooLicense license = SelectedLicenses.First();
           // Only a license whose state is not Available is offered for recovery.
-          if (license != null && license.Status.StateType != ZooLicenseStateType.Available)
+          if (license != null && license.Status.StateType != LicenseStateType.Available)
             return true;
         }
         return false;
@@ -413,7 +413,7 @@ namespace ZooAdmin.ViewModels
             {
               // A result of zero is taken as the license being in use; only nonzero results remove
               // the entry from the local table.
-              UInt32 result = adminChannel.DeleteLicense(license.Header);
+              UInt32 result = (UInt32)adminChannel.DeleteLicense(license.Header);
               if (result > 0)
               {
                 LicenseTable.DeleteLicenses(license.Header);
@@ -609,7 +609,7 @@ namespace ZooAdmin.ViewModels
         }
 
         ZooLicense license = SelectedLicenses.First();
-        if (license == null || license.Status.StateType == ZooLicenseStateType.Available)
+        if (license == null || license.Status.StateType == LicenseStateType.Available)
         {
           // shouldn't happen, but if it does, just ignore for now
           return;
