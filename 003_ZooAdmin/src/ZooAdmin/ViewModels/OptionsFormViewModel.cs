@@ -24,12 +24,21 @@ namespace ZooAdmin.ViewModels
     public OptionsFormViewModel(ZooServiceConfig config)
     {
       m_config = config;
-      IpAddressList = new List<string> { AllAddresses };
-      IpAddressList.AddRange(AdminChannel.GetSystemIpAddresses().Select(a => a.ToString()));
       ShowValues(config);
     }
 
-    public List<string> IpAddressList { get; private set; }
+    /// <summary>
+    /// "All", then the addresses of this machine.
+    /// </summary>
+    public List<string> IpAddressList
+    {
+      get
+      {
+        var list = new List<string> { AllAddresses };
+        list.AddRange(AdminChannel.GetSystemIpAddresses().Select(a => a.ToString()));
+        return list;
+      }
+    }
 
     public int RecoveryAttempts
     {
