@@ -288,7 +288,7 @@ namespace ZooService
         {
           if (item.IsValid())
           {
-            hash.Add(item.ZooPluginId, item.ProductTitle);
+            hash.Add(item.RhinoPluginId, item.ProductTitle);
           }
         }
         return hash;
