@@ -55,6 +55,26 @@ namespace ZooTests
     }
 
     [Fact]
+    public void AWorkstationWithSeveralProcessorsGetsALicencePerProcessorOrNone()
+    {
+      var server = User("srv1", "render");
+      server.ProcessorCount = 2;
+      m_fixture.Reset(MakeLicense("MP-1"));
+      var client = Client();
+      Assert.ThrowsAny<FaultException>(() => client.LoanOutLicense(server, Rhino7ProductId, 0, "Rhino 7"));
+      Assert.Equal(LicenseStateType.Available, Find("MP-1").Status.StateType);
+
+      var first = MakeLicense("MP-2", count: 2);
+      var second = MakeLicense("MP-2", count: 2, instance: 1);
+      second.Header.LicenseId = first.Header.LicenseId;
+      m_fixture.Reset(first, second);
+      var license = client.LoanOutLicense(server, Rhino7ProductId, 0, "Rhino 7");
+      Assert.All(Table.GetLicenses(), l => Assert.Equal("srv1", l.Status.User.HostName));
+      Assert.True(client.LoanInLicense(server, license.Header));
+      Assert.All(Table.GetLicenses(), l => Assert.Equal(LicenseStateType.Available, l.Status.StateType));
+    }
+
+    [Fact]
     public void CheckOutIsRefusedWhileDisabledAndLastsTheConfiguredIntervalCappedForEducational()
     {
       m_fixture.Reset(MakeLicense("CO-1"));
@@ -162,6 +182,11 @@ namespace ZooTests
       Assert.Contains("\"LoanOut\",\"ws1\",\"alice\",\"Rhinoceros 7.0 Commercial\"", lines[1]);
       Assert.Contains("\"NotAvailable\",\"ws2\",\"bob\",\"Rhinoceros 7.0 Commercial\",\"Release\"", lines[2]);
       Assert.Contains("\"LoanIn\",\"ws1\",\"alice\"", lines[3]);
+      client.LoanOutLicense(alice, Rhino7ProductId, 0, "Rhino 7");
+      ZooUsageQueue.TheUsageQueue.Write();
+      lines = File.ReadAllLines(file);
+      Assert.Equal(5, lines.Length);
+      Assert.Single(lines, l => l.StartsWith("Date,"));
 
       config.UsageTrackingType = UsageTrackingEnum.Monthly;
       Assert.EndsWith(DateTime.Now.ToString("yyyyMM") + "01.csv", config.UsageTrackingFile());
