@@ -46,6 +46,10 @@ namespace ZooTests
       Assert.Equal(LicenseStateType.LoanedOut, license.Status.StateType);
       Assert.Equal("alice", license.Status.User.UserName);
       Assert.True(client.UpdateLicense(alice, license.Header));
+      Assert.Empty(Directory.GetFiles(ZooServiceSettings.LicenseFolder, "*." + ZooServiceSettings.LicenseExtension));
+      string clusterFile = Directory.GetFiles(ZooServiceSettings.LicenseFolder, "*." + ZooServiceSettings.ClusterExtension).Single();
+      var status = ((ZooLicenseCluster)ZooLicenseHelper.ReadObjectFromEncryptedFile(typeof(ZooLicenseCluster), clusterFile, ZooLicenseHelper.GetAlgorithm(false))).Licenses.Single().Status;
+      Assert.True(status.DateUpdated > status.DateAssigned);
 
       var fault = Assert.ThrowsAny<FaultException>(() => client.LoanOutLicense(User("ws2", "bob"), Rhino7ProductId, 0, "Rhino 7"));
       Assert.Equal("No Rhino 7 licenses available.", fault.Message);
@@ -139,12 +143,16 @@ namespace ZooTests
       var expired = MakeLicense("LD-2");
       expired.Data.DateToExpire = DateTime.UtcNow.AddDays(-1);
       kept.Add(expired);
+      var lapsed = MakeLicense("LD-5");
+      lapsed.Data.DateToExpire = DateTime.UtcNow.AddDays(-1);
+      var lapsedCluster = new ZooLicenseCluster(lapsed);
       string damaged = ClusterPath(Guid.NewGuid());
       string misnamed = ClusterPath(Guid.NewGuid());
 
       m_fixture.Reload(() =>
       {
         WriteCluster(kept);
+        WriteCluster(lapsedCluster);
         WriteCluster(new ZooLicenseCluster(MakeLicense("LD-4", count: 3)));
         File.WriteAllBytes(damaged, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18 });
         Assert.True(ZooLicenseHelper.WriteObjectToEncryptedFile(new ZooLicenseCluster(MakeLicense("LD-3")), misnamed, false));
@@ -158,6 +166,11 @@ namespace ZooTests
       Assert.DoesNotContain(Table.GetLicenses(), l => l.Data.SerialNumber == "LD-3");
       var instances = Table.GetLicenses().Where(l => l.Data.SerialNumber == "LD-4").Select(l => l.Header.LicenseInstance).OrderBy(i => i);
       Assert.Equal(new[] { 0, 1, 2 }, instances);
+
+      Table.Uninitialize();
+      Assert.False(File.Exists(ClusterPath(lapsedCluster.ClusterId)));
+      Table.Initialize();
+      Assert.DoesNotContain(Table.GetClusters(), c => 0 == c.Licenses.Count);
     }
 
     [Fact]

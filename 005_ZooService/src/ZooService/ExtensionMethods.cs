@@ -654,6 +654,7 @@ namespace ZooService
             {
                 ZooService.WriteEventLogInformation("Deleting empty license cluster file: " + filename);
                 System.IO.File.Delete(filename);
+                return true;
             }
 
             bool rc = ZooLicenseHelper.WriteObjectToEncryptedFile(cluster, filename, false);

@@ -904,7 +904,7 @@ namespace ZooService
 
           if ((null != lic) && (lic.Update(user, header)))
           {
-            lic.Write();
+            cluster.Write();
 
             if (null != usage)
             {
