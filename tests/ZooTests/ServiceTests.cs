@@ -48,7 +48,7 @@ namespace ZooTests
       Assert.True(client.UpdateLicense(alice, license.Header));
       Assert.Empty(Directory.GetFiles(ZooServiceSettings.LicenseFolder, "*." + ZooServiceSettings.LicenseExtension));
       string clusterFile = Directory.GetFiles(ZooServiceSettings.LicenseFolder, "*." + ZooServiceSettings.ClusterExtension).Single();
-      var status = ((ZooLicenseCluster)ZooLicenseHelper.ReadObjectFromEncryptedFile(typeof(ZooLicenseCluster), clusterFile, ZooLicenseHelper.GetAlgorithm(false))).Licenses.Single().Status;
+      var status = ExtensionMethods.ReadLicenseCluster(clusterFile).Licenses.Single().Status;
       Assert.True(status.DateUpdated > status.DateAssigned);
 
       var fault = Assert.ThrowsAny<FaultException>(() => client.LoanOutLicense(User("ws2", "bob"), Rhino7ProductId, 0, "Rhino 7"));
@@ -159,7 +159,7 @@ namespace ZooTests
       });
 
       Assert.Equal(new[] { "LD-1" }, Table.GetCluster(kept.ClusterId).Licenses.Select(l => l.Data.SerialNumber));
-      var reread = (ZooLicenseCluster)ZooLicenseHelper.ReadObjectFromEncryptedFile(typeof(ZooLicenseCluster), ClusterPath(kept.ClusterId), ZooLicenseHelper.GetAlgorithm(false));
+      var reread = ExtensionMethods.ReadLicenseCluster(ClusterPath(kept.ClusterId));
       Assert.Single(reread.Licenses);
       Assert.False(File.Exists(damaged));
       Assert.False(File.Exists(misnamed));
