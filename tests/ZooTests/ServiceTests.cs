@@ -87,6 +87,7 @@ namespace ZooTests
       var license = client.LoanOutLicense(alice, Rhino7ProductId, 0, "Rhino 7");
       var fault = Assert.ThrowsAny<FaultException>(() => client.CheckOutLicense(alice, license.Header));
       Assert.Equal("License check out not enabled on this Zoo server.", fault.Message);
+      Assert.IsNotType<FaultException<ExceptionDetail>>(fault);
 
       ZooServiceConfig.TheServiceConfig.LicenseCheckOutEnabled = true;
       ZooServiceConfig.TheServiceConfig.LicenseCheckOutInterval = 60;
@@ -148,6 +149,7 @@ namespace ZooTests
       var lapsedCluster = new ZooLicenseCluster(lapsed);
       string damaged = ClusterPath(Guid.NewGuid());
       string misnamed = ClusterPath(Guid.NewGuid());
+      string previous = Path.Combine(ZooServiceSettings.PreviousVersionLicenseFolder, Path.GetFileName(ClusterPath(kept.ClusterId)));
 
       m_fixture.Reload(() =>
       {
@@ -156,7 +158,10 @@ namespace ZooTests
         WriteCluster(new ZooLicenseCluster(MakeLicense("LD-4", count: 3)));
         File.WriteAllBytes(damaged, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18 });
         Assert.True(ZooLicenseHelper.WriteObjectToEncryptedFile(new ZooLicenseCluster(MakeLicense("LD-3")), misnamed, false));
+        Directory.CreateDirectory(ZooServiceSettings.PreviousVersionLicenseFolder);
+        Assert.True(ZooLicenseHelper.WriteObjectToEncryptedFile(new ZooLicenseCluster(MakeLicense("LD-6")), previous, false));
       });
+      File.Delete(previous);
 
       Assert.Equal(new[] { "LD-1" }, Table.GetCluster(kept.ClusterId).Licenses.Select(l => l.Data.SerialNumber));
       var reread = ExtensionMethods.ReadLicenseCluster(ClusterPath(kept.ClusterId));

@@ -72,6 +72,8 @@ namespace ValidateDigitalSignature
     private static DistributionPoint[] GetDistributionPoints(X509Certificate cert)
     {
       Asn1OctetString octets = cert.GetExtensionValue(X509Extensions.CrlDistributionPoints);
+      if (null == octets)
+        return new DistributionPoint[0];
       Asn1Object obj = Asn1Object.FromByteArray(octets.GetOctets());
       CrlDistPoint cdp = CrlDistPoint.GetInstance(obj);
       DistributionPoint[] points = cdp.GetDistributionPoints();

@@ -173,14 +173,15 @@ namespace ZooService
       if (Directory.Exists(ZooServiceSettings.V5LicenseFolder) && Directory.Exists(ZooServiceSettings.LicenseFolder))
       {
         // Cluster files from older folders are moved, not copied, so they are imported only once.
-        // File.Move throws if a file with that name already exists in the license folder.
+        // A file whose name already exists in the license folder stays where it is.
         var clusterfiles = Directory.GetFiles(ZooServiceSettings.V5LicenseFolder, ("*." + ZooServiceSettings.ClusterExtension));
         foreach (var filename in clusterfiles)
         {
           if (!string.IsNullOrWhiteSpace(filename))
           {
             string destination = Path.Combine(ZooServiceSettings.LicenseFolder, Path.GetFileName(filename));
-            File.Move(filename, destination);
+            if (!File.Exists(destination))
+              File.Move(filename, destination);
           }
         }
       }
@@ -194,7 +195,8 @@ namespace ZooService
           if (!string.IsNullOrWhiteSpace(filename))
           {
             string destination = Path.Combine(ZooServiceSettings.LicenseFolder, Path.GetFileName(filename));
-            File.Move(filename, destination);
+            if (!File.Exists(destination))
+              File.Move(filename, destination);
           }
         }
       }
@@ -347,11 +349,12 @@ namespace ZooService
       // check if we need to write the cluster to disk
       if (wroteClusterFile)
       {
-        // Removing the last expired license deletes the cluster file. The empty cluster is still
-        // added to the table below.
+        // Removing the last expired license deletes the cluster file. The empty cluster is not
+        // added to the table.
         if (0 == cluster.Licenses.Count())
         {
           cluster.Delete();
+          return true;
         }
         else
         {
@@ -421,6 +424,7 @@ namespace ZooService
                       existingCluster.Add(license);
                       if (false == existingCluster.Write())
                       {
+                        existingCluster.Remove(license);
                         throw new FaultException("Unable to write license cluster file.");
                       }
                       return existingCluster;
@@ -432,15 +436,14 @@ namespace ZooService
           }
         }
 
-        // The new cluster is added to the table before the write is attempted, so it stays in
-        // memory even if the write throws.
+        // The new cluster is added to the table only after its file is written.
         ZooLicenseCluster newCluster = new ZooLicenseCluster(license);
-        m_clusters.Add(newCluster);
 
         if (false == newCluster.Write())
         {
           throw new FaultException("Unable to write license cluster file.");
         }
+        m_clusters.Add(newCluster);
         return newCluster;
       }
     }
@@ -1114,16 +1117,22 @@ namespace ZooService
 
     public int GetLicenseCount()
     {
-      return Licenses.Count();
+      lock (m_locker)
+      {
+        return Licenses.Count();
+      }
     }
 
     public ZooLicenseCluster GetCluster(Guid clusterId)
     {
-      foreach (ZooLicenseCluster cluster in m_clusters)
+      lock (m_locker)
       {
-        if (cluster.ClusterId == clusterId)
+        foreach (ZooLicenseCluster cluster in m_clusters)
         {
-          return cluster;
+          if (cluster.ClusterId == clusterId)
+          {
+            return cluster;
+          }
         }
       }
       return null;

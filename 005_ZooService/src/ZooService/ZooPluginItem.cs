@@ -136,16 +136,15 @@ namespace ZooService
     }
 
     /// <summary>
-    /// Hash comes from ZooPluginId plus ProductTitle, while Equals ignores the title. Items with
-    /// equal IDs but different titles are equal yet hash differently.
+    /// Hash comes from ZooPluginId, which Equals compares, so equal items hash alike.
     /// </summary>
     public override int GetHashCode()
     {
-      return this.ToString().GetHashCode();
+      return ZooPluginId.GetHashCode();
     }
 
     /// <summary>
-    /// Returns null for an invalid item, so GetHashCode on an invalid item throws.
+    /// Returns null for an invalid item.
     /// </summary>
     public override string ToString()
     {

@@ -211,10 +211,12 @@ namespace ZooService
           // Some plugins can be missing references that cause them to fail loading with
           // this exception.  We will skip those junk plugins.
           string msg = lex.Message;
+          ZooService.WriteEventLogWarning(string.Format("Zoo plugin load failed: \"{0}\": {1}", filename, msg));
         }
         catch (Exception ex)
         {
           string msg = ex.Message;
+          ZooService.WriteEventLogWarning(string.Format("Zoo plugin load failed: \"{0}\": {1}", filename, msg));
         }
       }
       return rc;
@@ -300,12 +302,15 @@ namespace ZooService
       if (pluginId.Equals(System.Guid.Empty))
         return false;
 
-      foreach (ZooPluginItem item in m_plugins)
+      lock (m_lock)
       {
-        if (item.IsValid())
+        foreach (ZooPluginItem item in m_plugins)
         {
-          if (item.ZooPluginId.Equals(pluginId))
-            return true;
+          if (item.IsValid())
+          {
+            if (item.ZooPluginId.Equals(pluginId))
+              return true;
+          }
         }
       }
       return false;
@@ -318,12 +323,15 @@ namespace ZooService
         return false;
       }
 
-      foreach (ZooPluginItem item in m_plugins)
+      lock (m_lock)
       {
-        if (item.IsValid())
+        foreach (ZooPluginItem item in m_plugins)
         {
-          if (item.Plugin.ProductTitle().Equals(product_title, StringComparison.OrdinalIgnoreCase))
-            return true;
+          if (item.IsValid())
+          {
+            if (item.Plugin.ProductTitle().Equals(product_title, StringComparison.OrdinalIgnoreCase))
+              return true;
+          }
         }
       }
       return false;
@@ -334,12 +342,15 @@ namespace ZooService
       if (pluginId.Equals(System.Guid.Empty))
         return null;
 
-      foreach (ZooPluginItem item in m_plugins)
+      lock (m_lock)
       {
-        if (item.IsValid())
+        foreach (ZooPluginItem item in m_plugins)
         {
-          if (item.ZooPluginId.Equals(pluginId))
-            return item.Plugin;
+          if (item.IsValid())
+          {
+            if (item.ZooPluginId.Equals(pluginId))
+              return item.Plugin;
+          }
         }
       }
       return null;
@@ -350,8 +361,8 @@ namespace ZooService
       if (String.IsNullOrEmpty(pluginStr))
         return null;
 
-      Guid id = new Guid(pluginStr);
-      if (id.Equals(Guid.Empty))
+      Guid id;
+      if (!Guid.TryParse(pluginStr, out id) || id.Equals(Guid.Empty))
         return null;
       return Find(id);
     }

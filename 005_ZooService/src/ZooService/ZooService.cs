@@ -137,18 +137,20 @@ namespace ZooService
 
       try
       {
-        // Exception details are sent in faults to clients of both the client and admin hosts.
+        // Exception details are sent in faults only to clients of the admin host; workstations
+        // get the faults thrown on purpose and no server internals.
         ServiceDebugBehavior stp = m_client_host.Description.Behaviors.Find<ServiceDebugBehavior>();
         if (stp == null)
         {
           stp = new ServiceDebugBehavior();
-          stp.IncludeExceptionDetailInFaults = true;
+          stp.IncludeExceptionDetailInFaults = false;
           m_client_host.Description.Behaviors.Add(stp);
         }
         else
         {
-          stp.IncludeExceptionDetailInFaults = true;
+          stp.IncludeExceptionDetailInFaults = false;
         }
+        m_client_host.Description.Behaviors.Add(new ZooClientFaultBehavior());
       }
       catch (Exception ex)
       {
@@ -387,7 +389,13 @@ namespace ZooService
       if (null != m_web_host)
       {
         m_web_host.Close();
-        m_admin_host = null;
+        m_web_host = null;
+      }
+
+      if (null != m_check_for_update_timer)
+      {
+        m_check_for_update_timer.Dispose();
+        m_check_for_update_timer = null;
       }
 
       var plugin_table = ZooPluginTable.ThePluginTable;
