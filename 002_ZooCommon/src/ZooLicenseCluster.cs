@@ -61,7 +61,8 @@ namespace ZooCommon
     public string DateAssigned { get { return Join(l => l.DateAssigned); } }
 
     /// <summary>
-    /// The text the console sorts by: "product", "computer", "state", "sn" or "user".
+    /// The text the console sorts by: "product", "type", "computer", "state", "sn", "user" or
+    /// "date" (the assigned dates in round-trip form, so they sort in time order).
     /// </summary>
     public string SortKey(string key)
     {
@@ -69,6 +70,8 @@ namespace ZooCommon
       {
         case "product":
           return Product;
+        case "type":
+          return Type;
         case "computer":
           return Computer;
         case "state":
@@ -77,6 +80,8 @@ namespace ZooCommon
           return SerialNo;
         case "user":
           return User;
+        case "date":
+          return Join(l => l.Status.DateAssigned.HasValue ? l.Status.DateAssigned.Value.ToUniversalTime().ToString("o") : string.Empty);
         default:
           return string.Empty;
       }

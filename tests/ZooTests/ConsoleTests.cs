@@ -34,6 +34,7 @@ namespace ZooTests
       Assert.Empty(rows[0].Children);
       Assert.Equal("Bongo 2.0 Commercial", rows[0].GetValue((int)LicenseTableColumn.Product));
       Assert.Equal("Available", ((TreeGridItem)rows[1].Children[2]).GetValue((int)LicenseTableColumn.State));
+      table.UpdateLicense(new ZooAdminStatus { LicenseHeader = ServiceFixture.MakeLicense("E-1").Header });
 
       table.SortAscending = false;
       rows = table.TreeGridItems.Cast<LicenseClusterGridItem>().ToList();

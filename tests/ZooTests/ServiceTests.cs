@@ -297,6 +297,7 @@ namespace ZooTests
       Assert.True(saved.Read(ZooServiceSettings.ConfigFile));
       Assert.Equal(30, saved.RecoveryAttempts);
       Assert.True(saved.LicenseCheckOutEnabled);
+      Assert.Equal(new[] { ZooServiceSettings.DefaultLicenseClients }, saved.ValidLicenseClients);
       Assert.Equal(30, admin.GetServiceConfig().RecoveryAttempts);
       for (int wait = 0; wait < 100 && ListeningEntries() == bindings; wait++)
         Thread.Sleep(100);

@@ -66,9 +66,9 @@ namespace ZooAdmin
         var effective_length = args.Text.Length + control.CaretIndex;
         if (mask_count > 0 && (effective_length > mask_count))
         {
-          // The overlong edit is cancelled and replaced with its trimmed text, so pasted keys with
+          // The overlong edit is cancelled and the proposed text is set trimmed, so pasted keys with
           // surrounding spaces can still fit.
-          control.Text = args.Text.Trim();
+          control.Text = args.NewText.Trim();
           args.Cancel = true;
         }
       };

@@ -101,8 +101,8 @@ namespace ZooAdmin
       {
         MainForm.WriteEventLog ( "ZooAdmin unable to connect to ZooService. Make sure ZooService is running.", System.Diagnostics.EventLogEntryType.Warning, 0 );
 
-        ThrowCreationException ( ex );
         Dispose ( );
+        ThrowCreationException ( ex );
       }
 
       return false;
@@ -130,8 +130,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -148,8 +148,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -166,8 +166,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -184,8 +184,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -202,8 +202,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -220,8 +220,8 @@ namespace ZooAdmin
         }
         catch ( System.Exception ex )
         {
-          HandleException ( ex );
           Dispose ( );
+          HandleException ( ex );
         }
       }
 
@@ -238,8 +238,8 @@ namespace ZooAdmin
         }
         catch(System.Exception ex)
         {
-          HandleException(ex);
           Dispose();
+          HandleException(ex);
         }
       }
 
@@ -256,8 +256,8 @@ namespace ZooAdmin
         }
         catch(System.Exception ex)
         {
-          HandleException(ex);
           Dispose();
+          HandleException(ex);
         }
       }
 
@@ -275,8 +275,8 @@ namespace ZooAdmin
         }
         catch(System.Exception ex)
         {
-          HandleException(ex);
           Dispose();
+          HandleException(ex);
         }
       }
 
@@ -293,8 +293,8 @@ namespace ZooAdmin
         }
         catch(System.Exception ex)
         {
-          HandleException(ex);
           Dispose();
+          HandleException(ex);
         }
       }
 
@@ -311,8 +311,8 @@ namespace ZooAdmin
         }
         catch(System.Exception ex)
         {
-          HandleException(ex);
           Dispose();
+          HandleException(ex);
         }
       }
 
@@ -329,8 +329,7 @@ namespace ZooAdmin
         }
         catch(Exception ex)
         {
-          // This method does not dispose the channel after a failure, so IsValid can still be true
-          // afterwards.
+          Dispose();
           HandleException(ex);
         }
       }

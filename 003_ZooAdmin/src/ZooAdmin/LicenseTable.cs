@@ -101,14 +101,15 @@ namespace ZooAdmin
     }
 
     /// <summary>
-    /// The cluster lookup is assumed to succeed; a status whose header is in no cluster makes the
-    /// loop throw a NullReferenceException.
+    /// A status whose header is in no cluster changes nothing.
     /// </summary>
     internal void UpdateLicense(ZooAdminStatus status)
     {
       if (null != status && status.IsValid())
       {
         var cluster = FindCluster(status.LicenseHeader);
+        if (null == cluster)
+          return;
         foreach( var x in cluster.Licenses)
         {
           if( x.Header.CompareTo(status.LicenseHeader) == 0)
@@ -210,9 +211,14 @@ namespace ZooAdmin
         switch (SortByColumn)
         {
           case LicenseTableColumn.Product:
-            // The comparison is negated for descending order. Type and DateAssigned have no case,
-            // so selecting them keeps the previous order.
+            // The comparison is negated for descending order.
             Sort((ZooLicenseCluster x, ZooLicenseCluster y) => string.Compare(x.SortKey("product"), y.SortKey("product"), StringComparison.Ordinal) * (SortAscending ? 1 : -1));
+            break;
+          case LicenseTableColumn.Type:
+            Sort((ZooLicenseCluster x, ZooLicenseCluster y) => string.Compare(x.SortKey("type"), y.SortKey("type"), StringComparison.Ordinal) * (SortAscending ? 1 : -1));
+            break;
+          case LicenseTableColumn.DateAssigned:
+            Sort((ZooLicenseCluster x, ZooLicenseCluster y) => string.Compare(x.SortKey("date"), y.SortKey("date"), StringComparison.Ordinal) * (SortAscending ? 1 : -1));
             break;
           case LicenseTableColumn.Computer:
             Sort((ZooLicenseCluster x, ZooLicenseCluster y) => string.Compare(x.SortKey("computer"), y.SortKey("computer"), StringComparison.Ordinal) * (SortAscending ? 1 : -1));

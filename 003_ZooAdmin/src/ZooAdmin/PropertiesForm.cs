@@ -130,7 +130,7 @@ namespace ZooAdmin
       {
         // These strings can have & embedded in them, which Eto turns into shortcuts
         if (str.IndexOf('&') >= 0)
-          str = Regex.Replace(str, "(\\s+)&(\\s+)", "$1&&$2");
+          str = str.Replace("&", "&&");
         rc = str;
       }
       return rc;

@@ -9,6 +9,8 @@ namespace ZooAdmin
   {
     public static bool CoreDebug { get; set; }
 
+    static readonly TimeSpan StatusTimeout = TimeSpan.FromSeconds(30);
+
     public static bool IsServiceRunning()
     {
       try
@@ -16,9 +18,11 @@ namespace ZooAdmin
         // In CoreDebug mode the service is always reported as running, without querying Windows.
         if (CoreDebug)
           return true;
-        var sc = new ServiceController(ZooServiceSettings.ServiceName);
-        if (sc.Status == ServiceControllerStatus.Running)
-          return true;
+        using (var sc = new ServiceController(ZooServiceSettings.ServiceName))
+        {
+          if (sc.Status == ServiceControllerStatus.Running)
+            return true;
+        }
       }
       catch { }
       return false;
@@ -28,14 +32,16 @@ namespace ZooAdmin
     {
       try
       {
-        var sc = new ServiceController(ZooServiceSettings.ServiceName);
-        // Returns false without error text when the service is already running.
-        if (sc.Status != ServiceControllerStatus.Running )
+        using (var sc = new ServiceController(ZooServiceSettings.ServiceName))
         {
-          sc.Start();
-          // WaitForStatus has no timeout, so this blocks until the service reaches Running.
-          sc.WaitForStatus(ServiceControllerStatus.Running);
-          return true;
+          // Returns false without error text when the service is already running.
+          if (sc.Status != ServiceControllerStatus.Running )
+          {
+            sc.Start();
+            // A service that does not reach Running within the timeout gives an error message.
+            sc.WaitForStatus(ServiceControllerStatus.Running, StatusTimeout);
+            return true;
+          }
         }
       }
       catch (Exception ex)
@@ -49,14 +55,16 @@ namespace ZooAdmin
     {
       try
       {
-        var sc = new ServiceController(ZooServiceSettings.ServiceName);
-        // Does nothing and returns false unless the service is Running; waits without a timeout
-        // for Stopped.
-        if (sc.Status == ServiceControllerStatus.Running)
+        using (var sc = new ServiceController(ZooServiceSettings.ServiceName))
         {
-          sc.Stop();
-          sc.WaitForStatus(ServiceControllerStatus.Stopped);
-          return true;
+          // Does nothing and returns false unless the service is Running; waits up to the timeout
+          // for Stopped.
+          if (sc.Status == ServiceControllerStatus.Running)
+          {
+            sc.Stop();
+            sc.WaitForStatus(ServiceControllerStatus.Stopped, StatusTimeout);
+            return true;
+          }
         }
       }
       catch (Exception ex)

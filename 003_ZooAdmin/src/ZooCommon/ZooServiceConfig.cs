@@ -130,7 +130,7 @@ namespace ZooCommon
                     RecoveryAttempts = this.RecoveryAttempts,
                     UsageTrackingEnabled = this.UsageTrackingEnabled,
                     UsageTrackingType = this.UsageTrackingType,
-                    ValidLicenseClients = this.ValidLicenseClients,
+                    ValidLicenseClients = new List<string>(this.ValidLicenseClients),
                     RegisteredOwner = this.RegisteredOwner,
                     RegisteredOrganization = this.RegisteredOrganization,
                 };

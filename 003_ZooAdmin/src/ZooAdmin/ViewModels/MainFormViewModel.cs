@@ -423,6 +423,7 @@ namespace ZooAdmin.ViewModels
                 MessageBoxHelpers.ShowOkInformation(m_parent, $"The license '{license.Data.SerialNumber}' could not be deleted because it is in use.");
               }
             }
+            adminChannel.Dispose();
             // The server list is reloaded even after partial failures, so the grid ends up
             // matching the service rather than only the local deletions.
             OnRefreshCommand();
@@ -525,8 +526,7 @@ namespace ZooAdmin.ViewModels
         if (adminChannel.Create())
         {
           serviceConfiguration = adminChannel.GetServiceConfig();
-          // The channel is disposed only on the success path; when Create fails or a call throws,
-          // Dispose is not reached here.
+          // When Create fails or a call throws, the channel has already disposed itself.
           adminChannel.Dispose();
         }
       }
@@ -744,8 +744,17 @@ namespace ZooAdmin.ViewModels
             if (MessageBoxHelpers.ShowYesNoInformation(m_parent, message) == DialogResult.Yes)
             {
               // "/qb" is passed to the installer, and the console then quits, which also disposes
-              // the refresh timer.
-              Process.Start(updateStatus.InstallerPath, "/qb");
+              // the refresh timer. An installer that fails to start is reported and the console
+              // stays open.
+              try
+              {
+                Process.Start(updateStatus.InstallerPath, "/qb");
+              }
+              catch (Exception exception)
+              {
+                MessageBoxHelpers.ShowOkError(m_parent, exception.Message);
+                return;
+              }
               OnQuitCommand();
             }
           }
