@@ -22,7 +22,7 @@ namespace ZooCommon
         }
         else
         {
-          options.Add(args[i].ToLowerInvariant(), args[i].ToLowerInvariant());
+          options[args[i].ToLowerInvariant()] = args[i].ToLowerInvariant();
         }
       }
 
