@@ -66,8 +66,8 @@ namespace ZooAdmin
         var effective_length = args.Text.Length + control.CaretIndex;
         if (mask_count > 0 && (effective_length > mask_count))
         {
-          // The overlong edit is cancelled and the proposed text is set trimmed, so pasted keys with
-          // surrounding spaces can still fit.
+          // The overlong edit is cancelled and the whole proposed text is set trimmed, so pasted
+          // keys with surrounding spaces can still fit.
           control.Text = args.NewText.Trim();
           args.Cancel = true;
         }
