@@ -11,7 +11,7 @@ namespace ZooCommon
     public class ZooServiceConfig : IExtensibleDataObject
     {
         private object m_locker;
-        private string m_listenOnIpAddress = "localhost";
+        private string m_listenOnIpAddress = m_defaultListenOnIpAddress;
         public static int MIN_CHECKOUT_INTERVAL = 1;
         public static int MAX_CHECKOUT_INTERVAL = 365;
 
@@ -65,7 +65,7 @@ namespace ZooCommon
             {
                 if (String.IsNullOrWhiteSpace(value))
                 {
-                    m_listenOnIpAddress = "localhost";
+                    m_listenOnIpAddress = m_defaultListenOnIpAddress;
                 }
                 else
                 {
@@ -261,18 +261,18 @@ namespace ZooCommon
             return success;
         }
 
-        private int Clamp(int V, int L, int H)
+        private int Clamp(int value, int min, int max)
         {
-            if (V < L)
+            if (value < min)
             {
-                return L;
+                return min;
             }
-            else if (V > H)
+            else if (value > max)
             {
-                return H;
+                return max;
             }
 
-            return V;
+            return value;
         }
     }
 }

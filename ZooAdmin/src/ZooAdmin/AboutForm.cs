@@ -29,9 +29,9 @@ namespace ZooAdmin
       // launchable address.
       link_button.Click += (sender, e) => { Process.Start(link_button.Text); };
 
-      Button button = new Button(); //Close Button
-      button.Text = "Close";
-      DefaultButton = button;
+      Button close_button = new Button();
+      close_button.Text = "Close";
+      DefaultButton = close_button;
       // Clicking the close button also closes the dialog; the unused handler below is not wired to
       // it.
       DefaultButton.Click += (a, b) => this.Close();
@@ -87,8 +87,7 @@ namespace ZooAdmin
       {
         // With MAJOR_VERSION 7 and MINOR_VERSION 0 this reads "Version 7 SR0"; the minor version
         // is shown as the service release number.
-        var version = $"Version {RhinoBuildConstants.MAJOR_VERSION} SR{RhinoBuildConstants.MINOR_VERSION}";
-        return version;
+        return $"Version {RhinoBuildConstants.MAJOR_VERSION} SR{RhinoBuildConstants.MINOR_VERSION}";
       }
     }
 
@@ -111,7 +110,7 @@ namespace ZooAdmin
         var attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
         if (attributes.Any())
         {
-          copyright = ((AssemblyCopyrightAttribute)((object[])attributes)[0]).Copyright;
+          copyright = ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
         }
 
         return copyright;

@@ -74,9 +74,9 @@ namespace ZooAdmin
       };
 
 
-      Button button = new Button(); //Add button
-      button.Text = "Add";
-      DefaultButton = button;
+      Button add_button = new Button();
+      add_button.Text = "Add";
+      DefaultButton = add_button;
       // The Add button stays disabled until the view model reports that its required inputs are
       // filled in.
       DefaultButton.Bind(c => c.Enabled, view_model, m => m.DefaultButtonEnabled);
@@ -85,9 +85,9 @@ namespace ZooAdmin
         OnAddButton();
       };
 
-      Button button2 = new Button(); //Close button
-      button2.Text = "Close";
-      AbortButton = button2;
+      Button close_button = new Button();
+      close_button.Text = "Close";
+      AbortButton = close_button;
       AbortButton.Click += (sender, e) =>
       {
         Close();

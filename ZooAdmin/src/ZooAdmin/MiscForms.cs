@@ -121,7 +121,7 @@ namespace ZooAdmin
                         currentTable.Padding = HeaderPadding;
                         currentTable.Spacing = new Size(RowSpacing);
                         TableRow tableHolder = new TableRow();
-                        tableHolder.Cells.Add((Control)currentTable);
+                        tableHolder.Cells.Add(currentTable);
                         parentTable.Rows.Add(tableHolder);
                         // Only sub-tables listed here take part in the column alignment in
                         // ResizeTables.
@@ -244,13 +244,13 @@ namespace ZooAdmin
 
             // The growth is the sum of the aligned column maxima minus the width of the widest
             // single sub-table before alignment.
-            int extreWidth = key_totals - ilargest;
+            int extraWidth = key_totals - ilargest;
             // The first parent row holds the first header, so widening it stretches the whole
             // layout.
-            parentTable.Rows[0].Cells[0].Control.Width += extreWidth;
+            parentTable.Rows[0].Cells[0].Control.Width += extraWidth;
 
             Container parent = parentTable.Parent;
-            parent.Width = parent.Width + extreWidth;
+            parent.Width = parent.Width + extraWidth;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace ZooAdmin
             this.Resizable = false;
             // This is the result if the window is closed without pressing a button.
             this.Result = DialogResult.Cancel;
-            this.Title = string.Format("Options");
+            this.Title = "Options";
             this.WindowStyle = WindowStyle.Default;
 
             OptionsFormViewModel viewModel = new OptionsFormViewModel(config);
@@ -561,9 +561,9 @@ namespace ZooAdmin
             AbortButton = new Button { Text = "Cancel" };
             AbortButton.Click += (sender, e) => Close(DialogResult.Cancel);
 
-            Button defaultButton2 = new Button { Text = "Defaults" };
+            Button defaultsButton = new Button { Text = "Defaults" };
             // DefaultValues resets the view model; the bound controls then show the reset values.
-            defaultButton2.Click += (sender, e) => ((OptionsFormViewModel)DataContext).DefaultValues();
+            defaultsButton.Click += (sender, e) => ((OptionsFormViewModel)DataContext).DefaultValues();
 
             TableLayout buttons = new TableLayout
             {
@@ -578,7 +578,7 @@ namespace ZooAdmin
                             null, // needed for spacing
                             DefaultButton,
                             AbortButton,
-                            defaultButton2,
+                            defaultsButton,
                             null // needed for spacing
 
                         }

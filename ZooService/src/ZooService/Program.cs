@@ -24,8 +24,8 @@ namespace ZooService
       {
         var attr = typeof(Program).Assembly.GetCustomAttributes(typeof(GuidAttribute), true);
         // Assumes the assembly carries a GuidAttribute; attr[0] throws if it is absent.
-        var guid = (GuidAttribute)attr[0];
-        return new Guid(guid.Value);
+        var guidAttribute = (GuidAttribute)attr[0];
+        return new Guid(guidAttribute.Value);
       }
     }
 

@@ -121,8 +121,7 @@ namespace ZooService
     {
       if( args.Name.StartsWith("ZooPlugin", StringComparison.OrdinalIgnoreCase) )
       {
-        Assembly rc = typeof(ZooPlugin.IZooPlugin).Assembly;
-        return rc;
+        return typeof(ZooPlugin.IZooPlugin).Assembly;
       }
       return null;
     }
@@ -245,9 +244,9 @@ namespace ZooService
             plugin_header.ProductKeyTextMask = item.ProductKeyTextMask;
             plugin_header.IsReleased = true;
             {
-              ZooPlugin.IZooPlugin3 tmp = item.Plugin as ZooPlugin.IZooPlugin3;
-              if (tmp != null)
-                plugin_header.IsReleased = tmp.IsReleased;
+              ZooPlugin.IZooPlugin3 plugin3 = item.Plugin as ZooPlugin.IZooPlugin3;
+              if (plugin3 != null)
+                plugin_header.IsReleased = plugin3.IsReleased;
             }
             rc.Add(plugin_header);
           }
