@@ -60,7 +60,7 @@ namespace ZooCommon {
 
                 // Title version must parse as an integer, or this throws FormatException. Example:
                 // "7" gives 6, so the folder segment is "6.0".
-                var pv = string.Format("{0}.0", (int)Int32.Parse(m_app_title_version) - 1);
+                var pv = string.Format("{0}.0", Int32.Parse(m_app_title_version) - 1);
 
                 sb.AppendFormat(@"\{0}\{1}\{2}\{3}", m_app_company, m_app_name, pv, m_license_folder);
                 return sb.ToString();

@@ -178,16 +178,13 @@ namespace ZooService
                 return false;
 
             var ltable = ZooLicenseTable.TheLicenseTable;
-            var bRecover = ltable.ForceRecoverLicenses(header);
-
-            return bRecover;
+            return ltable.ForceRecoverLicenses(header);
         }
 
 
         public ZooCommon.ZooServiceConfig GetServiceConfig()
         {
-            ZooCommon.ZooServiceConfig duplicate = ZooCommon.ZooServiceConfig.TheServiceConfig.Duplicate();
-            return duplicate;
+            return ZooCommon.ZooServiceConfig.TheServiceConfig.Duplicate();
         }
 
         /// <summary>

@@ -63,8 +63,7 @@ namespace ZooService
 
     public void DebugStart()
     {
-      string[] args = null;
-      OnStart(args);
+      OnStart(null);
     }
 
     public void DebugStop()
@@ -355,7 +354,6 @@ namespace ZooService
         // The interval is changed before the registration call, so a failure still leaves the
         // daily schedule.
         m_check_for_update_timer.Interval = 24 * 60 * 60 * 1000; // every 24 hrs after this
-        Guid guid = System.Reflection.Assembly.GetExecutingAssembly().GetType().GUID;
         using (ClientChannel cli = new ClientChannel())
         {
           cli.Create(m_HostName);

@@ -36,7 +36,7 @@ namespace ZooAdmin.ViewModels
       }
 
       string error_message = string.Empty;
-      if (((int)Keyboard.Modifiers & 4096) != 0)
+      if ((Keyboard.Modifiers & Keys.Shift) != 0)
         PluginTable.ShowUnreleasedPlugins = true;
       else
         PluginTable.ShowUnreleasedPlugins = false;
